@@ -1,0 +1,53 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using Microsoft.Exchange.WebServices.Data;
+
+namespace DDCExchangeMBCount
+{
+    public class MailboxCount
+    {
+        /// <summary>
+        /// Counts the mailboxes in the directory through EWS. Exchange Online is reached at its
+        /// tenant region's address, or at the address that the exe's appSettings key
+        /// ExchangeOnlineEwsUrl gives; an on-premise server at https://server/EWS/Exchange.asmx.
+        /// A failure returns 0 and fills errormsg.
+        /// </summary>
+        public int StartMailboxCount(string user, string password, string serverOrTenantRegion, bool isOnline, ref string errormsg)
+        {
+            try
+            {
+                var service = new ExchangeService(ExchangeVersion.Exchange2013);
+                service.Credentials = new WebCredentials(user, password);
+                service.Url = new Uri(isOnline ? OnlineEwsUrl(serverOrTenantRegion) : "https://" + serverOrTenantRegion + "/EWS/Exchange.asmx");
+                var resolutions = service.ResolveName("SMTP:", ResolveNameSearchLocation.DirectoryOnly, false);
+                return resolutions.Count(r => r.Mailbox.MailboxType == MailboxType.Mailbox);
+            }
+            catch (Exception ex)
+            {
+                errormsg = ex.Message;
+                return 0;
+            }
+        }
+
+        static string OnlineEwsUrl(string tenantRegion)
+        {
+            var configured = ConfigurationManager.AppSettings["ExchangeOnlineEwsUrl"];
+            if (!string.IsNullOrEmpty(configured))
+            {
+                return configured;
+            }
+            switch (tenantRegion)
+            {
+                case "China":
+                    return "https://partner.outlook.cn/EWS/Exchange.asmx";
+                case "Germany":
+                    return "https://outlook.office.de/EWS/Exchange.asmx";
+                case "USGovernment":
+                    return "https://outlook.office365.us/EWS/Exchange.asmx";
+                default:
+                    return "https://outlook.office365.com/EWS/Exchange.asmx";
+            }
+        }
+    }
+}

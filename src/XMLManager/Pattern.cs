@@ -1,0 +1,7 @@
+namespace XMLManager
+{
+    public class Pattern
+    {
+        public string Name { get; set; }
+    }
+}

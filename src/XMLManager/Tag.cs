@@ -1,0 +1,7 @@
+namespace XMLManager
+{
+    public class Tag
+    {
+        public string Name { get; set; }
+    }
+}

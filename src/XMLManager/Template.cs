@@ -1,0 +1,7 @@
+namespace XMLManager
+{
+    public class Template
+    {
+        public string Name { get; set; }
+    }
+}
