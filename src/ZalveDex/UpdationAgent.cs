@@ -994,11 +994,11 @@ namespace ZalveDex
                 }
                 else if (component == "DDC Exchange")
                 {
-                    strLicinfo1 = pLicdata.Find(x => x.StartsWith("DDC SharePoint"));
+                    strLicinfo1 = pLicdata.Find(x => x.StartsWith("DDC Exchange"));
                 }
                 else if (component == "DDC SharePoint")
                 {
-                    strLicinfo1 = pLicdata.Find(x => x.StartsWith("DDC Exchange"));
+                    strLicinfo1 = pLicdata.Find(x => x.StartsWith("DDC SharePoint"));
                 }
             }
             catch { }
