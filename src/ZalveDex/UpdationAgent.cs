@@ -244,7 +244,7 @@ namespace ZalveDex
                                                     // userAccountControl. Excluding flag 2 drops
                                                     // disabled accounts, so only enabled person objects
                                                     // are counted.
-                                                    adSearcher.Filter = "(&(objectCategory=person)(objectClass=user)(!userAccountControl:1.2.840.113556.1.4.803:=2))";
+                                                    adSearcher.Filter = "(&(objectCategory=person)(objectClass=user)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
                                                     adSearcher.PropertiesToLoad.Add("samaccountname");
                                                     // A non-zero page size makes the search page through
                                                     // results, so counts above the server's
@@ -309,7 +309,7 @@ namespace ZalveDex
                                                                         {
                                                                             using (System.DirectoryServices.DirectorySearcher trustedDomainAdSearcher = new System.DirectoryServices.DirectorySearcher(trustedDe))
                                                                             {
-                                                                                trustedDomainAdSearcher.Filter = "(&(objectCategory=person)(objectClass=user)(!userAccountControl:1.2.840.113556.1.4.803:=2))";
+                                                                                trustedDomainAdSearcher.Filter = "(&(objectCategory=person)(objectClass=user)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
                                                                                 trustedDomainAdSearcher.PropertiesToLoad.Add("samaccountname");
                                                                                 trustedDomainAdSearcher.PageSize = 1000;
                                                                                 var results = trustedDomainAdSearcher.FindAll();
