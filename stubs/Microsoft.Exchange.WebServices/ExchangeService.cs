@@ -127,14 +127,16 @@ namespace Microsoft.Exchange.WebServices.Data
                 }
                 throw new ServiceResponseException(code + ": " + (string)message.Element(Messages + "MessageText"));
             }
-            var resolutions = message.Descendants(Types + "Mailbox").Select(m => new NameResolution
+            // Each Resolution's own Mailbox (a Contact may hold more, e.g. its DirectReports). The wire
+            // names PublicDL and PrivateDL are the API's PublicGroup and ContactGroup.
+            var resolutions = message.Descendants(Types + "Resolution").Elements(Types + "Mailbox").Select(m => new NameResolution
             {
                 Mailbox = new EmailAddress
                 {
                     Name = (string)m.Element(Types + "Name"),
                     Address = (string)m.Element(Types + "EmailAddress"),
                     MailboxType = m.Element(Types + "MailboxType") == null ? (MailboxType?)null
-                        : (MailboxType)Enum.Parse(typeof(MailboxType), (string)m.Element(Types + "MailboxType"))
+                        : (MailboxType)Enum.Parse(typeof(MailboxType), ((string)m.Element(Types + "MailboxType")).Replace("PublicDL", "PublicGroup").Replace("PrivateDL", "ContactGroup"))
                 }
             });
             return new NameResolutionCollection(resolutions.ToList());
