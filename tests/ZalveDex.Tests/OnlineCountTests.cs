@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.IO;
 using Xunit;
 
@@ -13,14 +12,6 @@ namespace ZalveDex.Tests
         public OnlineCountTests()
         {
             AgentFolder.Reset();
-            // ConfigurationManager reads the entry assembly's config, here the runner's: it gets
-            // the agent's own ExchangeOnlineEwsUrl.
-            var agent = ConfigurationManager.OpenExeConfiguration(Path.Combine(AgentFolder.Root, "ZalveDex.exe"));
-            var runner = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            runner.AppSettings.Settings.Remove("ExchangeOnlineEwsUrl");
-            runner.AppSettings.Settings.Add("ExchangeOnlineEwsUrl", agent.AppSettings.Settings["ExchangeOnlineEwsUrl"].Value);
-            runner.Save();
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
         // Two profiles on one server count once; a wrong password on another server counts
