@@ -6,14 +6,15 @@ namespace DataAccessLayer
     public class DalSave : IDalSave
     {
         // Every table the agent writes or the export copies, each created when it is missing.
+        // Name is no key: the export appends the old database's rows to those the new one holds.
         static readonly string[] Tables =
         {
             "tblFsrmStatus (AgentDDCType tinyint)",
             "tblVersionInfo (Version nvarchar(64))",
-            "tblProfileInfo (Name nvarchar(256) PRIMARY KEY, Data nvarchar(max))",
-            "tblPatternInfo (Name nvarchar(256) PRIMARY KEY, Data nvarchar(max))",
-            "tblTagInfo (Name nvarchar(256) PRIMARY KEY, Data nvarchar(max))",
-            "tblTemplateInfo (Name nvarchar(256) PRIMARY KEY, Data nvarchar(max))",
+            "tblProfileInfo (Name nvarchar(256), Data nvarchar(max))",
+            "tblPatternInfo (Name nvarchar(256), Data nvarchar(max))",
+            "tblTagInfo (Name nvarchar(256), Data nvarchar(max))",
+            "tblTemplateInfo (Name nvarchar(256), Data nvarchar(max))",
             "tblOneDriveSensitiveData (Name nvarchar(256), Data nvarchar(max))",
             "tblODErrorInfo (Name nvarchar(256), Data nvarchar(max))",
             "OneDriveServerDetails (Name nvarchar(256), Data nvarchar(max))"
