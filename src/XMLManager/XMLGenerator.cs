@@ -8,7 +8,8 @@ namespace XMLManager
     {
         public static void SaveXML(string file, object data, Type objType)
         {
-            using (var stream = File.Create(file))
+            // Shares reading, so a parse of the same file that is under way does not stop the save.
+            using (var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
                 new XmlSerializer(objType).Serialize(stream, data);
             }

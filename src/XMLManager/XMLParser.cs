@@ -8,7 +8,8 @@ namespace XMLManager
     {
         public static object ParseXML(string file, Type objType)
         {
-            using (var stream = File.OpenRead(file))
+            // Shares reading and writing, so a save of the same file can run meanwhile.
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 return new XmlSerializer(objType).Deserialize(stream);
             }

@@ -62,7 +62,11 @@ namespace ZalveDex.Tests
             before.OnTheFlyClassification = 1;
             XMLManager.XMLGenerator.SaveXML(file, before, typeof(XMLManager.Profile));
 
-            new UpdationAgent().UpdateUserCount();
+            // The tick thread may be parsing the profile while the user count rewrites it.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                new UpdationAgent().UpdateUserCount();
+            }
 
             var after = AgentFolder.ReadProfile(file);
             Assert.Equal("", after.FileServerConnectionString);
