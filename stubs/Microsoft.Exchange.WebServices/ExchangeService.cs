@@ -74,12 +74,16 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         readonly List<NameResolution> items;
 
-        internal NameResolutionCollection(List<NameResolution> items)
+        internal NameResolutionCollection(List<NameResolution> items, bool includesAllResolutions)
         {
             this.items = items;
+            IncludesAllResolutions = includesAllResolutions;
         }
 
         public int Count { get { return items.Count; } }
+
+        /// <summary>False when the server cut the answer short (IncludesLastItemInRange="false").</summary>
+        public bool IncludesAllResolutions { get; private set; }
 
         public IEnumerator<NameResolution> GetEnumerator() { return items.GetEnumerator(); }
 
@@ -123,7 +127,7 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 if (code == "ErrorNameResolutionNoResults")
                 {
-                    return new NameResolutionCollection(new List<NameResolution>());
+                    return new NameResolutionCollection(new List<NameResolution>(), true);
                 }
                 throw new ServiceResponseException(code + ": " + (string)message.Element(Messages + "MessageText"));
             }
@@ -139,7 +143,8 @@ namespace Microsoft.Exchange.WebServices.Data
                         : (MailboxType)Enum.Parse(typeof(MailboxType), ((string)m.Element(Types + "MailboxType")).Replace("PublicDL", "PublicGroup").Replace("PrivateDL", "ContactGroup"))
                 }
             });
-            return new NameResolutionCollection(resolutions.ToList());
+            var set = message.Element(Messages + "ResolutionSet");
+            return new NameResolutionCollection(resolutions.ToList(), (string)set.Attribute("IncludesLastItemInRange") != "false");
         }
 
         XDocument Call(XElement body)

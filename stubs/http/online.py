@@ -4,6 +4,7 @@
 """Usage: online.py DATA.json HTTP_PORT [HTTPS_PORT CERT.pem KEY.pem]
 
 DATA.json: {"accounts": {"user": "password", ...},
+            "maxResolutions": entries a ResolveNames answer holds at most (100 when not given),
             "mailboxes": [["name", "smtp address", "MailboxType"], ...],
             "sites": {"/site/path": {"template": "STS" | "SPSPERS" | ..., "users": [["title", PrincipalType], ...]}}}
 """
@@ -21,10 +22,10 @@ from xml.sax.saxutils import escape
 SOAP = "http://schemas.xmlsoap.org/soap/envelope/"
 T = "http://schemas.microsoft.com/exchange/services/2006/types"
 M = "http://schemas.microsoft.com/exchange/services/2006/messages"
-MAX_RESOLUTIONS = 100  # a ResolutionSet holds at most 100 entries
 
 with open(sys.argv[1], encoding="utf-8") as f:
     DATA = json.load(f)
+MAX_RESOLUTIONS = DATA.get("maxResolutions", 100)  # a ResolutionSet holds at most this many entries
 
 
 def resolve_names(body):
