@@ -94,6 +94,7 @@ def search(root, params):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
+    disable_nagle_algorithm = True
 
     def authorized(self):
         scheme, _, value = (self.headers.get("Authorization") or "").partition(" ")
