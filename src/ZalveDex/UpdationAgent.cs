@@ -268,6 +268,7 @@ namespace ZalveDex
                                                         string msg = @"Error Encountered for profile: " + profile.Name + ". " + ex.ToString();
                                                         IErrorHandler eh = FileErrorHandler.GetErrorHandler(ddcPath + "\\ErrorLogs13");
                                                         eh.HandleError(msg);
+                                                        DcHelper.NetApiBufferFree(ptr);
                                                         continue;
                                                     }
 
