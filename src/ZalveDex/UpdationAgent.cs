@@ -338,8 +338,8 @@ namespace ZalveDex
                                                                     GC.Collect();
                                                                 }
                                                             }
-                                                            trustedDomainsList.Dispose();
                                                         }
+                                                        trustedDomainsList.Dispose();
                                                     }
                                                     catch (Exception ex)
                                                     {
