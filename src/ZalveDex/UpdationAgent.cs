@@ -1884,105 +1884,107 @@ namespace ZalveDex
                             {
                                 try
                                 {
-                                    SqlConnection oldDbConnection = new SqlConnection(oldConnectionString);
-                                    SqlConnection newDbConnection = new SqlConnection(connectionStringNew);
-                                    oldDbConnection.Open();
-                                    newDbConnection.Open();
+                                    using (SqlConnection oldDbConnection = new SqlConnection(oldConnectionString))
+                                    using (SqlConnection newDbConnection = new SqlConnection(connectionStringNew))
+                                    {
+                                        oldDbConnection.Open();
+                                        newDbConnection.Open();
 
-                                    SqlCommand cmd;
-                                    SqlDataReader data;
-                                    SqlBulkCopy copier;
+                                        SqlCommand cmd;
+                                        SqlDataReader data;
+                                        SqlBulkCopy copier;
 
-                                    // Tables are copied one at a time with no transaction, and
-                                    // rows are appended to whatever the target already holds.
-                                    // BulkCopyTimeout is in seconds.
-                                    cmd = new SqlCommand("SELECT * FROM tblFsrmStatus", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblFsrmStatus";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        // Tables are copied one at a time with no transaction, and
+                                        // rows are appended to whatever the target already holds.
+                                        // BulkCopyTimeout is in seconds.
+                                        cmd = new SqlCommand("SELECT * FROM tblFsrmStatus", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblFsrmStatus";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblVersionInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblVersionInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblVersionInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblVersionInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblProfileInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblProfileInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblProfileInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblProfileInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblPatternInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblPatternInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblPatternInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblPatternInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblTagInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblTagInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblTagInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblTagInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblTemplateInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblTemplateInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblTemplateInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblTemplateInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblOneDriveSensitiveData", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblOneDriveSensitiveData";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblOneDriveSensitiveData", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblOneDriveSensitiveData";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM tblODErrorInfo", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "tblODErrorInfo";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM tblODErrorInfo", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "tblODErrorInfo";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd = new SqlCommand("SELECT * FROM OneDriveServerDetails", oldDbConnection);
-                                    data = cmd.ExecuteReader();
-                                    copier = new SqlBulkCopy(newDbConnection);
-                                    copier.BulkCopyTimeout = 2000;
-                                    copier.BatchSize = 1000;
-                                    copier.DestinationTableName = "OneDriveServerDetails";
-                                    copier.WriteToServer(data);
-                                    data.Close();
+                                        cmd = new SqlCommand("SELECT * FROM OneDriveServerDetails", oldDbConnection);
+                                        data = cmd.ExecuteReader();
+                                        copier = new SqlBulkCopy(newDbConnection);
+                                        copier.BulkCopyTimeout = 2000;
+                                        copier.BatchSize = 1000;
+                                        copier.DestinationTableName = "OneDriveServerDetails";
+                                        copier.WriteToServer(data);
+                                        data.Close();
 
-                                    cmd.Dispose();
-                                    data.Dispose();
-                                    copier.Close();
+                                        cmd.Dispose();
+                                        data.Dispose();
+                                        copier.Close();
 
-                                    newDbConnection.Close();
-                                    oldDbConnection.Close();
+                                        newDbConnection.Close();
+                                        oldDbConnection.Close();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
