@@ -65,16 +65,14 @@ namespace ZalveDex
                     List<string> MasterLstDel = new List<string>();
                     List<string> MasterLstRen = new List<string>();
 
-                    foreach (var currentFile in files)
+                    foreach (var filename in files)
                     {
-                        string filename = currentFile;
-
                         if (filename.EndsWith(".tmp"))
                         {
                             // Only the last extension is dropped, so "a.xml.tmp" is restored as
                             // "a.xml".
-                            var stringsplit = filename.Substring(0, filename.LastIndexOf('.'));
-                            if (File.Exists(stringsplit) == false)
+                            var originalFile = filename.Substring(0, filename.LastIndexOf('.'));
+                            if (File.Exists(originalFile) == false)
                             {
                                 MasterLstRen.Add(filename);
                             }
@@ -86,8 +84,8 @@ namespace ZalveDex
                     // directory lazily and moving files mid-loop could change what it yields.
                     for (int i = 0; i < MasterLstRen.Count(); i++)
                     {
-                        var stringsplitRen = MasterLstRen[i].Substring(0, MasterLstRen[i].LastIndexOf('.'));
-                        File.Move(MasterLstRen[i], stringsplitRen);
+                        var originalFile = MasterLstRen[i].Substring(0, MasterLstRen[i].LastIndexOf('.'));
+                        File.Move(MasterLstRen[i], originalFile);
                     }
 
 
