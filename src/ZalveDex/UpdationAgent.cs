@@ -790,27 +790,27 @@ namespace ZalveDex
 
         private static string DecyptString(string inputString)
         {
-            string output, finalOutput;
+            string output, reversedInput;
             int asc;
             try
             {
                 output = "";
-                finalOutput = "";
+                reversedInput = "";
                 // The characters are reversed first and then XORed one at a time. Any exception
                 // returns the input unchanged.
                 foreach (char c in inputString.Reverse())
                 {
-                    finalOutput = finalOutput + c;
+                    reversedInput = reversedInput + c;
                 }
 
-                for (int intCounter = 0; intCounter < finalOutput.Length; intCounter++)
+                for (int intCounter = 0; intCounter < reversedInput.Length; intCounter++)
                 {
-                    asc = Convert.ToInt32(finalOutput[intCounter]);
+                    asc = Convert.ToInt32(reversedInput[intCounter]);
                     asc = asc ^ 9000;
-                    byte[] foo = new byte[] { (byte)asc };
+                    byte[] xoredByte = new byte[] { (byte)asc };
                     byte[] bytes = System.Text.Encoding.Convert(System.Text.Encoding.Default,
                         System.Text.Encoding.Unicode,
-                        foo);
+                        xoredByte);
                     output = output + Convert.ToChar(bytes[0]);
                 }
                 return output;
@@ -1019,20 +1019,19 @@ namespace ZalveDex
             // the final single digit is parsed alone. For example, "A1B" reversed is "B1A", which
             // gives the pairs "B1" and "A".
             input = new string(input.Reverse().ToArray());
-            var len = input.Length;
-            string x = "";
+            string output = "";
             while (input.Length > 0)
             {
-                string izr = input.Length > 1 ? input.Substring(0, 2) : input;
+                string hexPair = input.Length > 1 ? input.Substring(0, 2) : input;
                 input = input.Length > 2 ? input.Substring(2) : "";
-                byte c1a = Convert.ToByte(izr, 16);
-                int c2a = (int)c1a;
-                c2a ^= 9000;
+                byte encodedByte = Convert.ToByte(hexPair, 16);
+                int decodedValue = encodedByte;
+                decodedValue ^= 9000;
                 // Casting back to byte keeps only the low 8 bits of the XOR result.
-                byte cora = (byte)c2a;
-                x += (char)cora;
+                byte decodedByte = (byte)decodedValue;
+                output += (char)decodedByte;
             }
-            return x;
+            return output;
         }
 
         public bool GetIfExpired(ref string licenseError, string strComponentName,string FilePath="")
