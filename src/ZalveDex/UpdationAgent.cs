@@ -184,10 +184,10 @@ namespace ZalveDex
                 string path = ddcPath + "\\Profiles";
 
                 Dictionary<string, int> adUserCountDictionary = new Dictionary<string, int>();
-                Dictionary<string, int> ExoUserCountDictionary = new Dictionary<string, int>();
+                Dictionary<string, int> ExchangeUserCountDictionary = new Dictionary<string, int>();
                 // SharePoint keys are compared ignoring case. The other dictionaries depend on the
                 // explicit ToLower calls.
-                Dictionary<string, int> SPOUserCountDictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, int> SharePointUserCountDictionary = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 Dictionary<string, int> OneDriveUserCountDict = new Dictionary<string, int>();
 
                 if (!Directory.Exists(path))
@@ -386,9 +386,9 @@ namespace ZalveDex
                                     // keyed by the lowercased first server, so duplicates count
                                     // once.
                                     int mbTotal = mbCount.StartMailboxCount(profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password), profile.Dataset.TenantRegion, true, ref errormsg);
-                                    if (!ExoUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
                                     {
-                                        ExoUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
+                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
                                     }
                                     continue;
                                 }
@@ -407,9 +407,9 @@ namespace ZalveDex
                                     string errormsg = "";
                                     var userName = profile.Dataset.Username;
                                     int mbTotal = mbCount.StartMailboxCount(userName, SysazoEncryption.DecryptString(profile.Dataset.Password), profile.Dataset.Sharefolders.FirstOrDefault().Server, false, ref errormsg);
-                                    if (!ExoUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
                                     {
-                                        ExoUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
+                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
                                     }
                                     continue;
                                 }
@@ -424,13 +424,13 @@ namespace ZalveDex
                             {
                                 try
                                 {
-                                    var vass = new ValidateAndEnumSiteCollSP();
+                                    var validateAndEnumSiteCollObj = new ValidateAndEnumSiteCollSP();
 
 
-                                    var noOfUsers = vass.GetUserCount(profile.Dataset.Sharefolders.FirstOrDefault().Server, profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password));
-                                    if (!SPOUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    var noOfUsers = validateAndEnumSiteCollObj.GetUserCount(profile.Dataset.Sharefolders.FirstOrDefault().Server, profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password));
+                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
                                     {
-                                        SPOUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), noOfUsers);
+                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), noOfUsers);
                                     }
                                     continue;
                                 }
@@ -455,10 +455,10 @@ namespace ZalveDex
                                             {
                                                 if (File.Exists(p + "\\UserCount.dat"))
                                                 {
-                                                    var urlPath = File.ReadAllText(p + "\\UserCount.dat", System.Text.Encoding.Unicode);
-                                                    if (!SPOUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                                    var userCountText = File.ReadAllText(p + "\\UserCount.dat", System.Text.Encoding.Unicode);
+                                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
                                                     {
-                                                        SPOUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), Convert.ToInt32(urlPath));
+                                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), Convert.ToInt32(userCountText));
                                                     }
                                                 }
                                             }
@@ -517,7 +517,7 @@ namespace ZalveDex
                 var mbDataFile = ddcPath + "\\MailboxInfo.dat";
                 int totalMbCount = 0;
                 // Mailbox counts are summed across servers and stored as a single encrypted total.
-                foreach (KeyValuePair<string, int> rec in ExoUserCountDictionary)
+                foreach (KeyValuePair<string, int> rec in ExchangeUserCountDictionary)
                 {
                     totalMbCount = totalMbCount + Convert.ToInt32(rec.Value.ToString());
                 }
@@ -534,7 +534,7 @@ namespace ZalveDex
 
                 var spDataFile = ddcPath + "\\SPInfo.dat";
                 int totalUserCountForSP = 0;
-                foreach (KeyValuePair<string, int> rec in SPOUserCountDictionary)
+                foreach (KeyValuePair<string, int> rec in SharePointUserCountDictionary)
                 {
                     totalUserCountForSP = totalUserCountForSP + rec.Value;
                 }
