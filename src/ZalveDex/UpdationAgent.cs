@@ -304,8 +304,7 @@ namespace ZalveDex
                                                                     int trustedDomainNameResult = DcHelper.DsGetDcName(null, trustedDomainFlatName, 0, null, dsGetDcFlags, out ptrForTrustedDomain);
                                                                     if (trustedDomainNameResult == 0)
                                                                     {
-                                                                        var trustedDomainControllerObj = new DOMAIN_CONTROLLER_INFO();
-                                                                        trustedDomainControllerObj = (DOMAIN_CONTROLLER_INFO)(System.Runtime.InteropServices.Marshal.PtrToStructure(ptrForTrustedDomain, typeof(DOMAIN_CONTROLLER_INFO)));
+                                                                        var trustedDomainControllerObj = (DOMAIN_CONTROLLER_INFO)(System.Runtime.InteropServices.Marshal.PtrToStructure(ptrForTrustedDomain, typeof(DOMAIN_CONTROLLER_INFO)));
                                                                         using (System.DirectoryServices.DirectoryEntry trustedDe = new System.DirectoryServices.DirectoryEntry("LDAP://" + trustedDomainControllerObj.DomainControllerAddress.TrimStart(new[] { '\\' }), username, password))
                                                                         {
                                                                             using (System.DirectoryServices.DirectorySearcher trustedDomainAdSearcher = new System.DirectoryServices.DirectorySearcher(trustedDe))
@@ -386,9 +385,9 @@ namespace ZalveDex
                                     // keyed by the lowercased first server, so duplicates count
                                     // once.
                                     int mbTotal = mbCount.StartMailboxCount(profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password), profile.Dataset.TenantRegion, true, ref errormsg);
-                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower()))
                                     {
-                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
+                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower(), mbTotal);
                                     }
                                     continue;
                                 }
@@ -407,9 +406,9 @@ namespace ZalveDex
                                     string errormsg = "";
                                     var userName = profile.Dataset.Username;
                                     int mbTotal = mbCount.StartMailboxCount(userName, SysazoEncryption.DecryptString(profile.Dataset.Password), profile.Dataset.Sharefolders.FirstOrDefault().Server, false, ref errormsg);
-                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!ExchangeUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower()))
                                     {
-                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), mbTotal);
+                                        ExchangeUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower(), mbTotal);
                                     }
                                     continue;
                                 }
@@ -428,9 +427,9 @@ namespace ZalveDex
 
 
                                     var noOfUsers = validateAndEnumSiteCollObj.GetUserCount(profile.Dataset.Sharefolders.FirstOrDefault().Server, profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password));
-                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower()))
                                     {
-                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), noOfUsers);
+                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower(), noOfUsers);
                                     }
                                     continue;
                                 }
@@ -456,9 +455,9 @@ namespace ZalveDex
                                                 if (File.Exists(p + "\\UserCount.dat"))
                                                 {
                                                     var userCountText = File.ReadAllText(p + "\\UserCount.dat", System.Text.Encoding.Unicode);
-                                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                                    if (!SharePointUserCountDictionary.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower()))
                                                     {
-                                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), Convert.ToInt32(userCountText));
+                                                        SharePointUserCountDictionary.Add(profile.Dataset.Sharefolders[0].Server.ToLower(), Convert.ToInt32(userCountText));
                                                     }
                                                 }
                                             }
@@ -482,9 +481,9 @@ namespace ZalveDex
                                 {
                                     var validateAndEnumOneDriveObj = new ValidateAndEnumOneDriveUserAccounts();
                                     var noOfUsers = validateAndEnumOneDriveObj.GetOneDriveUserCount(profile.Dataset.Sharefolders.FirstOrDefault().Server, profile.Dataset.Username, SysazoEncryption.DecryptString(profile.Dataset.Password), ref strUserCount);
-                                    if (!OneDriveUserCountDict.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower().ToString()))
+                                    if (!OneDriveUserCountDict.ContainsKey(profile.Dataset.Sharefolders[0].Server.ToLower()))
                                     {
-                                        OneDriveUserCountDict.Add(profile.Dataset.Sharefolders[0].Server.ToLower().ToString(), noOfUsers);
+                                        OneDriveUserCountDict.Add(profile.Dataset.Sharefolders[0].Server.ToLower(), noOfUsers);
                                     }
                                 }
                                 catch (Exception ex)
@@ -519,7 +518,7 @@ namespace ZalveDex
                 // Mailbox counts are summed across servers and stored as a single encrypted total.
                 foreach (KeyValuePair<string, int> rec in ExchangeUserCountDictionary)
                 {
-                    totalMbCount = totalMbCount + Convert.ToInt32(rec.Value.ToString());
+                    totalMbCount = totalMbCount + rec.Value;
                 }
                 string dataForMbFile = SysazoEncryption.EncryptString(totalMbCount.ToString());
                 dataForMbFile = dataForMbFile.TrimEnd(Environment.NewLine.ToCharArray());
