@@ -1829,7 +1829,7 @@ namespace ZalveDex
             var ExportDbInfoFile = ddcPath + "\\ExportDBInfo.dat";
             try
             {
-                DatabaseInfo dbInfo = null;
+                DatabaseInfo dbInfoOld = null;
                 string oldConnectionString = "";
                 if (File.Exists(ExportDbInfoFile))
                 {
@@ -1838,22 +1838,22 @@ namespace ZalveDex
                     // target.
                     if (dbData.Length > 5)
                     {
-                        dbInfo = new DatabaseInfo();
-                        dbInfo.ServerName = dbData[1];
-                        dbInfo.WindowsAuthentication = true;
+                        dbInfoOld = new DatabaseInfo();
+                        dbInfoOld.ServerName = dbData[1];
+                        dbInfoOld.WindowsAuthentication = true;
                         if (int.Parse(dbData[2]) == 0)
                         {
-                            dbInfo.WindowsAuthentication = false;
-                            dbInfo.UserName = dbData[3];
-                            dbInfo.Password = SysazoEncryption.DecryptString(dbData[4]);
+                            dbInfoOld.WindowsAuthentication = false;
+                            dbInfoOld.UserName = dbData[3];
+                            dbInfoOld.Password = SysazoEncryption.DecryptString(dbData[4]);
                         }
-                        dbInfo.DatabaseName = dbData[5];
-                        oldConnectionString = ConnectionStringBuilder.BuildWithDatabase(dbInfo);
-                        IDalSave dalSave = new DalSave(dbInfo);
+                        dbInfoOld.DatabaseName = dbData[5];
+                        oldConnectionString = ConnectionStringBuilder.BuildWithDatabase(dbInfoOld);
+                        IDalSave dalSave = new DalSave(dbInfoOld);
                         dalSave.CreateRepository();
                     }
 
-                    if (dbInfo != null && oldConnectionString != "")
+                    if (dbInfoOld != null && oldConnectionString != "")
                     {
                         var fileName = ddcPath + "\\dbinfo.dat";
                         if (File.Exists(fileName))
